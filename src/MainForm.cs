@@ -202,7 +202,7 @@ public class MainForm : Form
                 string relativePath = uri.Substring(LOCALFS_PREFIX.Length);
                 int queryIdx = relativePath.IndexOfAny(new[] { '?', '#' });
                 if (queryIdx >= 0) relativePath = relativePath.Substring(0, queryIdx);
-                string windowsPath = string.Join("\\", relativePath.Split('/').Select(Uri.UnescapeDataString));
+                string windowsPath = string.Join(Path.DirectorySeparatorChar.ToString(), relativePath.Split('/').Select(Uri.UnescapeDataString));
                 if (File.Exists(windowsPath))
                 {
                     var fileStream = File.OpenRead(windowsPath);
