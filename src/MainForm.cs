@@ -321,7 +321,6 @@ public class MainForm : Form
 
                 case "thumbnailRendered":
                     Log("thumbnailRendered received!");
-                    _timeoutTimer?.Stop();
                     string dataUrl = root.GetProperty("dataUrl").GetString() ?? "";
                     if (!string.IsNullOrEmpty(_thumbnailOutputPath) && dataUrl.Contains(","))
                     {
@@ -337,6 +336,7 @@ public class MainForm : Form
                         File.WriteAllBytes(_thumbnailOutputPath, pngBytes);
                         Log($"Thumbnail successfully saved to {_thumbnailOutputPath} ({pngBytes.Length} bytes)");
                     }
+                    _timeoutTimer?.Stop();
                     Application.Exit();
                     break;
 

@@ -58,6 +58,9 @@ public class ThumbnailTests
         });
         Assert.Equal(rendered, File.ReadAllBytes(png));
 
+        OnOwnThread(() => { var form = new MainForm(Model, png, 64); Page(form).Post("thumbnailRendered", ",\"dataUrl\":\",!\""); System.Windows.Forms.Application.Run(form); });
+        Assert.Contains((byte)255, Alphas(png));
+
         OnOwnThread(() => Page(new MainForm(Model, fallback, 64)).Post("thumbnailError", ",\"error\":\"WebGL\""));
         Assert.Contains((byte)255, Alphas(fallback));
     }
