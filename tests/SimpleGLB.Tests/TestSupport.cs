@@ -84,11 +84,16 @@ internal static class TestSupport
         timer.Start();
     }
 
-    // A thumbnail-mode form's timer and Application.Exit stay on a thread of its own.
+    // A thumbnail-mode form's timer and Application.Exit stay on a thread of its own, in a message loop that Exit ends.
     public static void OnOwnThread(Action action)
     {
         Exception? error = null;
-        var thread = new Thread(() => { try { action(); } catch (Exception ex) { error = ex; } });
+        var thread = new Thread(() =>
+        {
+            var loop = new Form();
+            loop.Load += (s, e) => { try { action(); } catch (Exception ex) { error = ex; Application.Exit(); } };
+            Application.Run(loop);
+        });
         thread.Start();
         thread.Join();
         if (error != null) throw new Exception(error.Message, error);

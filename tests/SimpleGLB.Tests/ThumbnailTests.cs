@@ -58,7 +58,7 @@ public class ThumbnailTests
         });
         Assert.Equal(rendered, File.ReadAllBytes(png));
 
-        OnOwnThread(() => { var form = new MainForm(Model, png, 64); Page(form).Post("thumbnailRendered", ",\"dataUrl\":\",!\""); System.Windows.Forms.Application.Run(form); });
+        OnOwnThread(() => Page(new MainForm(Model, png, 64)).Post("thumbnailRendered", ",\"dataUrl\":\",!\""));
         Assert.Contains((byte)255, Alphas(png));
 
         OnOwnThread(() => Page(new MainForm(Model, fallback, 64)).Post("thumbnailError", ",\"error\":\"WebGL\""));
