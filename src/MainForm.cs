@@ -252,12 +252,11 @@ public class MainForm : Form
         if (stream != null)
         {
             string contentType = GetContentType(fileName);
-            var response = _webView.CoreWebView2.Environment.CreateWebResourceResponse(
+            e.Response = _webView.CoreWebView2.Environment.CreateWebResourceResponse(
                 stream,
                 200,
                 "OK",
                 $"Content-Type: {contentType}\r\nAccess-Control-Allow-Origin: *");
-            e.Response = response;
         }
         else
         {
