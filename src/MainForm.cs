@@ -224,7 +224,7 @@ public class MainForm : Form
         }
 
         string fileName = uri.Replace("https://app.assets/", "");
-        if (string.IsNullOrEmpty(fileName) || fileName == "index.html")
+        if (string.IsNullOrEmpty(fileName))
         {
             fileName = "index.html";
         }
